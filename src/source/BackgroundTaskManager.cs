@@ -68,6 +68,8 @@ namespace BRISANIA.Mediator
                 {
                     if (CompletionAction != null)
                         CompletionAction((TResult)e.Result);
+                    if (CompletionWaitHandle != null)
+                        CompletionWaitHandle.Set();
                     if (BackgroundTaskCompleted != null)
                         BackgroundTaskCompleted(null, EventArgs.Empty);
                 };

@@ -1,0 +1,66 @@
+using System;
+using System.Threading;
+
+namespace BRISANIA.Mediator.Example
+{
+    /// <summary>A command that carries a greeting.</summary>
+    public class GreetingCommand : CommandObject
+    {
+        /// <summary>Prepares a new instance of the <see cref="GreetingCommand"/> class.</summary>
+        /// <param name="text">Greeting to carry.</param>
+        public GreetingCommand(string text)
+        {
+            Text = text;
+        }
+
+        /// <summary>Greeting carried by the command.</summary>
+        public string Text { get; private set; }
+    }
+
+    /// <summary>Message handler that prints what it receives.</summary>
+    public class GreetingPrinter : IHandleMessages
+    {
+        /// <summary>Set each time a greeting has been printed.</summary>
+        public readonly AutoResetEvent Printed = new AutoResetEvent(false);
+
+        /// <summary>Prints the greeting and the thread it arrived on.</summary>
+        public void ProcessMessage(CommandObject command)
+        {
+            Console.WriteLine("received \"{0}\" on thread {1}", ((GreetingCommand)command).Text, Thread.CurrentThread.ManagedThreadId);
+            Printed.Set();
+        }
+
+        /// <summary>Prints the type of command registered for.</summary>
+        public bool OnRegistered(Type clientType)
+        {
+            Console.WriteLine("registered for {0}", clientType.Name);
+            return true;
+        }
+
+        /// <summary>Prints the type of command unregistered from.</summary>
+        public bool OnUnregistered(Type clientType)
+        {
+            Console.WriteLine("unregistered from {0}", clientType.Name);
+            return true;
+        }
+    }
+
+    /// <summary>Registers a handler, sends it greetings, then unregisters it.</summary>
+    public static class Program
+    {
+        public static void Main()
+        {
+            GreetingPrinter printer = new GreetingPrinter();
+            MessageMediator.Instance.Register(printer, typeof(GreetingCommand));
+
+            Console.WriteLine("main thread is {0}", Thread.CurrentThread.ManagedThreadId);
+            MessageMediator.Instance.SendSyncMessage(new GreetingCommand("hello, in step"));
+            printer.Printed.WaitOne(5000);
+            MessageMediator.Instance.SendMessage(new GreetingCommand("hello, in the background"));
+            printer.Printed.WaitOne(5000);
+
+            MessageMediator.Instance.Unregister(printer, typeof(GreetingCommand));
+            MessageMediator.Instance.SendSyncMessage(new GreetingCommand("nobody hears this"));
+        }
+    }
+}

@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Xunit;
+
+namespace BRISANIA.Mediator.Tests
+{
+    /// <summary>Tests of registering handlers with, and sending messages through, <see cref="MessageMediator.Instance"/>.</summary>
+    /// <remarks>The one instance lives as long as the process, so every test has command types of its own.</remarks>
+    public class MessageMediatorTests
+    {
+        #region Commands and handlers
+
+        private class RegisterCommand : CommandObject { }
+        private class UnregisterCommand : CommandObject { }
+        private class KeptCommand : CommandObject { }
+        private class FirstCommand : CommandObject { }
+        private class SecondCommand : CommandObject { }
+        private class BaseCommand : CommandObject { }
+        private class DerivedCommand : BaseCommand { }
+        private class BackgroundCommand : CommandObject { }
+        private class NullCommand : CommandObject { }
+
+        /// <summary>Message handler that records what it receives.</summary>
+        private class Recorder : IHandleMessages
+        {
+            public readonly List<CommandObject> Received = new List<CommandObject>();
+            public readonly List<Type> Registered = new List<Type>();
+            public readonly List<Type> Unregistered = new List<Type>();
+            public readonly ManualResetEvent Arrived = new ManualResetEvent(false);
+            public bool Throws;
+            public int ThreadId;
+
+            public void ProcessMessage(CommandObject command)
+            {
+                Received.Add(command);
+                ThreadId = Thread.CurrentThread.ManagedThreadId;
+                Arrived.Set();
+                if (Throws)
+                    throw new InvalidOperationException();
+            }
+
+            public bool OnRegistered(Type clientType)
+            {
+                Registered.Add(clientType);
+                return true;
+            }
+
+            public bool OnUnregistered(Type clientType)
+            {
+                Unregistered.Add(clientType);
+                return true;
+            }
+        }
+
+        #endregion
+
+        #region Tests
+
+        [Fact]
+        public void Register_TellsHandlerAndDeliversOnceWhenRegisteredTwice()
+        {
+            Recorder handler = new Recorder();
+            RegisterCommand command = new RegisterCommand();
+
+            Assert.True(MessageMediator.Instance.Register(handler, typeof(RegisterCommand)));
+            Assert.True(MessageMediator.Instance.Register(handler, typeof(RegisterCommand)));
+            Assert.True(MessageMediator.Instance.SendSyncMessage(command));
+
+            Assert.Equal(new[] { typeof(RegisterCommand) }, handler.Registered);
+            Assert.Equal(new CommandObject[] { command }, handler.Received);
+        }
+
+        [Fact]
+        public void Unregister_WithType_StopsOnlyThatType()
+        {
+            Recorder handler = new Recorder();
+            MessageMediator.Instance.Register(handler, typeof(UnregisterCommand));
+            MessageMediator.Instance.Register(handler, typeof(KeptCommand));
+
+            Assert.True(MessageMediator.Instance.Unregister(handler, typeof(UnregisterCommand)));
+            MessageMediator.Instance.SendSyncMessage(new UnregisterCommand());
+            MessageMediator.Instance.SendSyncMessage(new KeptCommand());
+
+            Assert.Equal(new[] { typeof(UnregisterCommand) }, handler.Unregistered);
+            Assert.IsType<KeptCommand>(Assert.Single(handler.Received));
+        }
+
+        [Fact]
+        public void Unregister_WithNullType_StopsEveryType()
+        {
+            Recorder handler = new Recorder();
+            MessageMediator.Instance.Register(handler, typeof(FirstCommand));
+            MessageMediator.Instance.Register(handler, typeof(SecondCommand));
+
+            Assert.True(MessageMediator.Instance.Unregister(handler, null));
+            MessageMediator.Instance.SendSyncMessage(new FirstCommand());
+            MessageMediator.Instance.SendSyncMessage(new SecondCommand());
+
+            Assert.Empty(handler.Received);
+            Assert.Contains(typeof(FirstCommand), handler.Unregistered);
+            Assert.Contains(typeof(SecondCommand), handler.Unregistered);
+        }
+
+        [Fact]
+        public void SendSyncMessage_ReachesEveryHandlerOfExactlyItsType()
+        {
+            Recorder thrower = new Recorder { Throws = true };
+            Recorder next = new Recorder();
+            Recorder baseHandler = new Recorder();
+            MessageMediator.Instance.Register(thrower, typeof(DerivedCommand));
+            MessageMediator.Instance.Register(next, typeof(DerivedCommand));
+            MessageMediator.Instance.Register(baseHandler, typeof(BaseCommand));
+            DerivedCommand command = new DerivedCommand();
+
+            Assert.True(MessageMediator.Instance.SendSyncMessage(command));
+
+            Assert.Single(thrower.Received);
+            Assert.Equal(new CommandObject[] { command }, next.Received);
+            Assert.Empty(baseHandler.Received);
+        }
+
+        [Fact]
+        public void SendMessage_DeliversOnAnotherThread()
+        {
+            Recorder handler = new Recorder();
+            MessageMediator.Instance.Register(handler, typeof(BackgroundCommand));
+            BackgroundCommand command = new BackgroundCommand();
+
+            Assert.True(MessageMediator.Instance.SendMessage(command));
+
+            Assert.True(handler.Arrived.WaitOne(5000));
+            Assert.Same(command, Assert.Single(handler.Received));
+            Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, handler.ThreadId);
+        }
+
+        [Fact]
+        public void NullClientOrMessage_ReturnsFalse()
+        {
+            Assert.False(MessageMediator.Instance.Register(null, typeof(NullCommand)));
+            Assert.False(MessageMediator.Instance.Unregister(null, typeof(NullCommand)));
+            Assert.False(MessageMediator.Instance.SendSyncMessage(null));
+            Assert.False(MessageMediator.Instance.SendMessage(null));
+        }
+
+        #endregion
+    }
+}
