@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 
-namespace BRISANIA.Mediator.Example
+namespace BRISANIA.Mediator
 {
     /// <summary>A command that carries a greeting.</summary>
     public class GreetingCommand : CommandObject

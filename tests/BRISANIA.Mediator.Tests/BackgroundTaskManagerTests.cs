@@ -1,7 +1,7 @@
 using System.Threading;
 using Xunit;
 
-namespace BRISANIA.Mediator.Tests
+namespace BRISANIA.Mediator
 {
     /// <summary>Tests of <see cref="BackgroundTaskManager{TArg, TResult}"/> used on its own.</summary>
     public class BackgroundTaskManagerTests

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Xunit;
 
-namespace BRISANIA.Mediator.Tests
+namespace BRISANIA.Mediator
 {
     /// <summary>Tests of registering handlers with, and sending messages through, <see cref="MessageMediator.Instance"/>.</summary>
     /// <remarks>The one instance lives as long as the process, so every test has command types of its own.</remarks>
