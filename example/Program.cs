@@ -6,6 +6,8 @@ namespace BRISANIA.Mediator
     /// <summary>A command that carries a greeting.</summary>
     public class GreetingCommand : CommandObject
     {
+        #region Constructors
+
         /// <summary>Prepares a new instance of the <see cref="GreetingCommand"/> class.</summary>
         /// <param name="text">Greeting to carry.</param>
         public GreetingCommand(string text)
@@ -13,15 +15,27 @@ namespace BRISANIA.Mediator
             Text = text;
         }
 
+        #endregion
+
+        #region Properties
+
         /// <summary>Greeting carried by the command.</summary>
         public string Text { get; private set; }
+
+        #endregion
     }
 
     /// <summary>Message handler that prints what it receives.</summary>
     public class GreetingPrinter : IHandleMessages
     {
+        #region Properties and Fields
+
         /// <summary>Set each time a greeting has been printed.</summary>
         public readonly AutoResetEvent Printed = new AutoResetEvent(false);
+
+        #endregion
+
+        #region Methods
 
         /// <summary>Prints the greeting and the thread it arrived on.</summary>
         public void ProcessMessage(CommandObject command)
@@ -43,17 +57,21 @@ namespace BRISANIA.Mediator
             Console.WriteLine("unregistered from {0}", clientType.Name);
             return true;
         }
+
+        #endregion
     }
 
     /// <summary>Registers a handler, sends it greetings, then unregisters it.</summary>
     public static class Program
     {
+        #region Methods
+
+        /// <summary>Runs the example.</summary>
         public static void Main()
         {
             GreetingPrinter printer = new GreetingPrinter();
             MessageMediator.Instance.Register(printer, typeof(GreetingCommand));
 
-            Console.WriteLine("main thread is {0}", Thread.CurrentThread.ManagedThreadId);
             MessageMediator.Instance.SendSyncMessage(new GreetingCommand("hello, in step"));
             printer.Printed.WaitOne(5000);
             MessageMediator.Instance.SendMessage(new GreetingCommand("hello, in the background"));
@@ -62,5 +80,7 @@ namespace BRISANIA.Mediator
             MessageMediator.Instance.Unregister(printer, typeof(GreetingCommand));
             MessageMediator.Instance.SendSyncMessage(new GreetingCommand("nobody hears this"));
         }
+
+        #endregion
     }
 }
