@@ -66,7 +66,7 @@ namespace BRISANIA.Mediator
                 };
             bw.RunWorkerCompleted += (sender, e) =>
                 {
-                    if (CompletionAction != null)
+                    if (CompletionAction != null && e.Error == null)
                         CompletionAction((TResult)e.Result);
                     if (CompletionWaitHandle != null)
                         CompletionWaitHandle.Set();

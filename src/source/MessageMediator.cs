@@ -148,8 +148,13 @@ namespace BRISANIA.Mediator
         public bool SendSyncMessage(CommandObject command)
         {
            if (command == null) return false;
-            
-            foreach (IHandleMessages client in LocateCommandList(command.GetType()))
+            // copy the handler list under the lock, so a handler may register or unregister while it is called
+            IHandleMessages[] clients;
+            lock (_handlers)
+            {
+                clients = LocateCommandList(command.GetType()).ToArray();
+            }
+            foreach (IHandleMessages client in clients)
                 {
                     ProcessMessageDelegate del = client.ProcessMessage;
                     try
@@ -169,8 +174,12 @@ namespace BRISANIA.Mediator
         public bool SendMessage(CommandObject command)
         {
             if (command == null) return false;
-            _worker.WorkerArgument = command;
-            _worker.RunBackgroundTask();
+            // one sender at a time sets the shared worker's argument and starts it
+            lock (_worker)
+            {
+                _worker.WorkerArgument = command;
+                _worker.RunBackgroundTask();
+            }
             return true;
         }
         

@@ -40,6 +40,23 @@ namespace BRISANIA.Mediator
             Assert.Equal("task done", result);
         }
 
+        [Fact]
+        public void RunBackgroundTask_WhenTaskThrows_StillSignalsCompletion()
+        {
+            bool actionCalled = false;
+            ManualResetEvent completed = new ManualResetEvent(false);
+            BackgroundTaskManager<int, int> manager = new BackgroundTaskManager<int, int>(arg => 1 / arg, r => actionCalled = true);
+            manager.WorkerArgument = 0;
+            manager.CompletionWaitHandle = new AutoResetEvent(false);
+            manager.BackgroundTaskCompleted += (sender, e) => completed.Set();
+
+            manager.RunBackgroundTask();
+
+            Assert.True(manager.CompletionWaitHandle.WaitOne(5000));
+            Assert.True(completed.WaitOne(5000));
+            Assert.False(actionCalled);
+        }
+
         #endregion
     }
 }

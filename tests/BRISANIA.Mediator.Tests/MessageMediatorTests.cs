@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BRISANIA.Mediator
@@ -20,6 +21,8 @@ namespace BRISANIA.Mediator
         private class DerivedCommand : BaseCommand { }
         private class BackgroundCommand : CommandObject { }
         private class NullCommand : CommandObject { }
+        private class LeavingCommand : CommandObject { }
+        private class ConcurrentCommand : CommandObject { }
 
         /// <summary>Message handler that records what it receives.</summary>
         private class Recorder : IHandleMessages
@@ -29,13 +32,17 @@ namespace BRISANIA.Mediator
             public readonly List<Type> Unregistered = new List<Type>();
             public readonly ManualResetEvent Arrived = new ManualResetEvent(false);
             public bool Throws;
+            public bool UnregistersItself;
             public int ThreadId;
 
             public void ProcessMessage(CommandObject command)
             {
-                Received.Add(command);
+                lock (Received)
+                    Received.Add(command);
                 ThreadId = Thread.CurrentThread.ManagedThreadId;
                 Arrived.Set();
+                if (UnregistersItself)
+                    MessageMediator.Instance.Unregister(this, command.GetType());
                 if (Throws)
                     throw new InvalidOperationException();
             }
@@ -121,6 +128,21 @@ namespace BRISANIA.Mediator
         }
 
         [Fact]
+        public void SendSyncMessage_HandlerMayUnregisterItself()
+        {
+            Recorder leaving = new Recorder { UnregistersItself = true };
+            Recorder next = new Recorder();
+            MessageMediator.Instance.Register(leaving, typeof(LeavingCommand));
+            MessageMediator.Instance.Register(next, typeof(LeavingCommand));
+
+            Assert.True(MessageMediator.Instance.SendSyncMessage(new LeavingCommand()));
+            Assert.True(MessageMediator.Instance.SendSyncMessage(new LeavingCommand()));
+
+            Assert.Single(leaving.Received);
+            Assert.Equal(2, next.Received.Count);
+        }
+
+        [Fact]
         public void SendMessage_DeliversOnAnotherThread()
         {
             Recorder handler = new Recorder();
@@ -132,6 +154,23 @@ namespace BRISANIA.Mediator
             Assert.True(handler.Arrived.WaitOne(5000));
             Assert.Same(command, Assert.Single(handler.Received));
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, handler.ThreadId);
+        }
+
+        [Fact]
+        public void SendMessage_FromManyThreadsDeliversEachCommandOnce()
+        {
+            Recorder handler = new Recorder();
+            MessageMediator.Instance.Register(handler, typeof(ConcurrentCommand));
+            List<CommandObject> sent = new List<CommandObject>();
+            for (int i = 0; i < 1000; i++)
+                sent.Add(new ConcurrentCommand());
+
+            Parallel.ForEach(sent, command => MessageMediator.Instance.SendMessage(command));
+            for (int wait = 0; wait < 100 && handler.Received.Count < sent.Count; wait++)
+                Thread.Sleep(50);
+
+            lock (handler.Received)
+                Assert.Equal(new HashSet<CommandObject>(sent), new HashSet<CommandObject>(handler.Received));
         }
 
         [Fact]
