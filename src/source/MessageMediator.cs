@@ -55,11 +55,7 @@ namespace BRISANIA.Mediator
                     }
                     return true;
                 },
-                   result
-                   =>
-{
-})
-                   ;
+                result => { });
         }
         // must define a synchronizing object
         private static object _locker = new object();
@@ -147,7 +143,7 @@ namespace BRISANIA.Mediator
         /// <param name="command"><see cref="CommandObject"/> that is an instance of a type that is registered to a message handler.</param>
         public bool SendSyncMessage(CommandObject command)
         {
-           if (command == null) return false;
+            if (command == null) return false;
             // copy the handler list under the lock, so a handler may register or unregister while it is called
             IHandleMessages[] clients;
             lock (_handlers)
@@ -155,16 +151,16 @@ namespace BRISANIA.Mediator
                 clients = LocateCommandList(command.GetType()).ToArray();
             }
             foreach (IHandleMessages client in clients)
-                {
-                    ProcessMessageDelegate del = client.ProcessMessage;
-                    try
+            {
+                ProcessMessageDelegate del = client.ProcessMessage;
+                try
                 {
                     del.Invoke(command);
                 }
-                    catch
-        {
-        }
+                catch
+                {
                 }
+            }
 
             return true;
         }
