@@ -99,7 +99,7 @@ namespace BRISANIA.Mediator
                         // allow client to do something with the registration
                         client.OnRegistered(messageType);
                     }
-                    catch (Exception exc)
+                    catch (Exception)
                     {
                         // ignored
                     }
@@ -206,7 +206,7 @@ namespace BRISANIA.Mediator
             {
                 client.OnUnregistered(commandType);
             }
-            catch (Exception exc)
+            catch (Exception)
             {
                 // ignored 
             }
