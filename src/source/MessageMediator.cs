@@ -152,10 +152,9 @@ namespace BRISANIA.Mediator
             }
             foreach (IHandleMessages client in clients)
             {
-                ProcessMessageDelegate del = client.ProcessMessage;
                 try
                 {
-                    del.Invoke(command);
+                    client.ProcessMessage(command);
                 }
                 catch
                 {
