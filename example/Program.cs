@@ -45,16 +45,16 @@ namespace BRISANIA.Mediator
         }
 
         /// <summary>Prints the type of command registered for.</summary>
-        public bool OnRegistered(Type clientType)
+        public bool OnRegistered(Type messageType)
         {
-            Console.WriteLine("registered for {0}", clientType.Name);
+            Console.WriteLine("registered for {0}", messageType.Name);
             return true;
         }
 
         /// <summary>Prints the type of command unregistered from.</summary>
-        public bool OnUnregistered(Type clientType)
+        public bool OnUnregistered(Type messageType)
         {
-            Console.WriteLine("unregistered from {0}", clientType.Name);
+            Console.WriteLine("unregistered from {0}", messageType.Name);
             return true;
         }
 

@@ -11,17 +11,17 @@ namespace BRISANIA.Mediator
         void ProcessMessage(CommandObject command);
 
         /// <summary>Invoked when client is registered to receive a type of command.</summary>
-        /// <param name="clientType"><see cref="Type"/> of <see cref="CommandObject"/> to receive.</param>
+        /// <param name="messageType"><see cref="Type"/> of <see cref="CommandObject"/> to receive.</param>
         /// <returns>Success or failure for the operation.</returns>
         /// <remarks>Note that this feature is typically not needed; it simply allows a client to
         ///     do something in response to being registered as a command receiver.</remarks>
-        bool OnRegistered(Type clientType);
+        bool OnRegistered(Type messageType);
 
         /// <summary>Invoked when client is unregistered to receive a type of command.</summary>
-        /// <param name="clientType"><see cref="Type"/> of <see cref="CommandObject"/> no longer received.</param>
+        /// <param name="messageType"><see cref="Type"/> of <see cref="CommandObject"/> no longer received.</param>
         /// <returns>Success or failure for the operation.</returns>
         /// <remarks>Note that this feature is typically not needed; it simply allows a client to
         ///     do something in response to being unregistered as a command receiver.</remarks>
-        bool OnUnregistered(Type clientType);
+        bool OnUnregistered(Type messageType);
     }
 }

@@ -47,15 +47,15 @@ namespace BRISANIA.Mediator
                     throw new InvalidOperationException();
             }
 
-            public bool OnRegistered(Type clientType)
+            public bool OnRegistered(Type messageType)
             {
-                Registered.Add(clientType);
+                Registered.Add(messageType);
                 return true;
             }
 
-            public bool OnUnregistered(Type clientType)
+            public bool OnUnregistered(Type messageType)
             {
-                Unregistered.Add(clientType);
+                Unregistered.Add(messageType);
                 return true;
             }
         }
