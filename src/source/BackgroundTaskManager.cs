@@ -4,7 +4,7 @@ using System.ComponentModel;
 
 namespace BRISANIA.Mediator
 {
-    /// <summary>Background tack helper class.</summary>
+    /// <summary>Background task helper class.</summary>
     /// <typeparam name="TArg">Type of argument given to the task function.</typeparam>
     /// <typeparam name="TResult">Type of return value from the task function.</typeparam>
     public class BackgroundTaskManager<TArg,TResult>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace BRISANIA.Mediator
 {
-    /// <summary>Engine that handles registering and sending messages..</summary>
+    /// <summary>Engine that handles registering and sending messages.</summary>
     public class MessageMediator
     {
         /// <summary>Callback to launch the method by which a message handler receives the message.</summary>
@@ -73,7 +73,7 @@ namespace BRISANIA.Mediator
         /// <summary>Registers an intent to receive a message.</summary>
         /// <param name="client">Object whose <see cref="IHandleMessages.ProcessMessage"/> method will be called when a message is sent.</param>
         /// <param name="messageType">Type of message to receive.</param>
-        /// <returns>Success value; true indicates the registration succeded, false means it failed.</returns>
+        /// <returns>Success value; true indicates the registration succeeded, false means it failed.</returns>
         /// <remarks><para>For a message to be sent to a message handler's ProcessMessage method, the message must:</para>
         ///     <list type="bullet">
         ///         <item><description>Be a derived instance of <see cref="CommandObject"/></description></item>
@@ -85,7 +85,7 @@ namespace BRISANIA.Mediator
             // ignore null requests
             if (client == null)
                 return false;
-            // syncrhonize access to _handlers
+            // synchronize access to _handlers
             lock (_handlers)
             {
                 // get type list
